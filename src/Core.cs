@@ -392,7 +392,7 @@ namespace ReloadControl
 
             // Capture before Clear drops the item reference.
             try { var owner = item.Owner; if (!IsNull(owner)) rebindHolder = owner.FPItemHolder; } catch { }
-            if (!IsNull(rebindHolder))
+            if (!IsNull(rebindHolder) && Plugin.AnimReset.Value == AnimResetMode.RebindAll)
                 ReloadAnims.RebindReloadRigs(rebindHolder, Plugin.Verbose.Value);
 
             Clear();
