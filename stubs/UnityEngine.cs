@@ -25,7 +25,7 @@ namespace UnityEngine
             obj.WasCollected = true;
             if (obj is GameObject go)
             {
-                go.Parent?._children.Remove(go);
+                go._parent?._children.Remove(go);
                 foreach (var child in go._children.ToArray()) Destroy(child);
                 foreach (var component in go._components.ToArray()) Destroy(component);
             }
@@ -44,15 +44,14 @@ namespace UnityEngine
     {
         internal readonly List<GameObject> _children = new List<GameObject>();
         internal readonly List<Component> _components = new List<Component>();
+        internal readonly GameObject _parent;
 
         public GameObject(string name, GameObject parent = null)
         {
             this.name = name;
-            Parent = parent;
+            _parent = parent;
             parent?._children.Add(this);
         }
-
-        public GameObject Parent { get; }
 
         public T AddComponent<T>() where T : Component
         {
