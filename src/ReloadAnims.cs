@@ -21,8 +21,8 @@ namespace ReloadControl
             List<Animator> list = new List<Animator>();
             try
             {
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Animator> found =
-                    ((Component)holder).GetComponentsInChildren<Animator>(true);
+                Il2CppArrayBase<Animator> found =
+                    holder.GetComponentsInChildren<Animator>(true);
                 // Interop wrappers for the same native animator can differ, so duplicates are
                 // filtered by native pointer.
                 for (int i = 0; i < found.Length; i++)
@@ -34,8 +34,8 @@ namespace ReloadControl
                 PlayerFPSBody arms = holder.FPSArms;
                 if (!IsNull(arms))
                 {
-                    Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Animator> found =
-                        ((Component)arms).GetComponentsInChildren<Animator>(true);
+                    Il2CppArrayBase<Animator> found =
+                        arms.GetComponentsInChildren<Animator>(true);
                     for (int i = 0; i < found.Length; i++)
                         if (!Contains(list, found[i])) list.Add(found[i]);
                 }
@@ -86,7 +86,7 @@ namespace ReloadControl
                     a.Rebind();
                     a.Update(0f);
                     done++;
-                    if (names != null) names.Append(((Component)a).gameObject.name).Append(' ');
+                    if (names != null) names.Append(a.gameObject.name).Append(' ');
                 }
                 catch { }
             }
@@ -111,7 +111,7 @@ namespace ReloadControl
                     {
                         if (IsNull(a)) continue;
                         int layers = LayerCount(a);
-                        sb.Append(((Component)a).gameObject.name).Append("(L").Append(layers).Append(')');
+                        sb.Append(a.gameObject.name).Append("(L").Append(layers).Append(')');
                         for (int l = 0; l < layers; l++)
                         {
                             string c = CurrentClipName(a, l);
@@ -139,7 +139,7 @@ namespace ReloadControl
         {
             try
             {
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<AnimatorClipInfo> info =
+                Il2CppStructArray<AnimatorClipInfo> info =
                     a.GetCurrentAnimatorClipInfo(layer);
                 // Only the first clip info is used, so during a blend the other clips on that
                 // layer are not seen.
