@@ -42,7 +42,7 @@ namespace ReloadControl
         private float _nextAbortLog;
 
         // assumed wielded until the throttled check says otherwise
-        private bool _wieldedKnown = true;
+        private bool _stillWielded = true;
         private int _frame;
         private int _nextWieldCheck;
 
@@ -217,9 +217,9 @@ namespace ReloadControl
             if (_frame >= _nextWieldCheck)
             {
                 _nextWieldCheck = _frame + 3; // ~20 Hz at 60 fps
-                _wieldedKnown = IsWielded(holder, item);
+                _stillWielded = IsWielded(holder, item);
             }
-            if (!_wieldedKnown)
+            if (!_stillWielded)
             {
                 if (Plugin.Verbose.Value)
                 {
@@ -370,7 +370,7 @@ namespace ReloadControl
             _itemIsBulletWeapon = false;
             _holder = null;
             _keepAimingActive = false;
-            _wieldedKnown = true;
+            _stillWielded = true;
             // Zero makes the next tracked reload check wielding on its very first tick.
             _nextWieldCheck = 0;
         }
