@@ -423,13 +423,12 @@ namespace ReloadControl
             // Converts stopwatch ticks to microseconds; at a frequency of 10,000,000 ticks per
             // second each tick is 0.1 µs, so 2,500 ticks print as 250 µs.
             double usPerTick = 1_000_000.0 / System.Diagnostics.Stopwatch.Frequency;
-            long alloc = _allocSum;
             int n = _perfFrames;
             Plugin.L.LogInfo(
                 $"[perf] frames={n} " +
                 $"update avg={_updSum * usPerTick / n:0.000}us max={_updMax * usPerTick:0.00}us " +
                 $"late avg={_lateSum * usPerTick / n:0.000}us max={_lateMax * usPerTick:0.00}us " +
-                $"ownAlloc={alloc}B");
+                $"ownAlloc={_allocSum}B");
 
             // Counters restart for each window, so every report covers only the frames since the
             // previous one.
